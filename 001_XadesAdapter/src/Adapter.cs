@@ -10,7 +10,6 @@ using System.Xml.Serialization;
 using GostCryptography.Config;
 using GostCryptography.Gost_R3410;
 using Xades;
-using Xades.Helpers;
 
 namespace Xades.Adapter
 {
@@ -88,7 +87,7 @@ namespace Xades.Adapter
 					{
 						ClientEx client = (ClientEx)obj;
 						error = client.Error.Length;
-						if ((buffer.ToInt32() != 0) && (bufferSize > 0))
+						if ((buffer != IntPtr.Zero) && (bufferSize > 0))
 							Marshal.Copy(client.Error.ToCharArray(), 0, buffer, bufferSize);
 					}
 				}

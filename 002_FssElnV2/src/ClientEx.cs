@@ -2,7 +2,6 @@ using System.Security;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
-using GostCryptography.Gost_28147_89;
 using GostCryptography.Gost_R3410;
 
 namespace FssElnV2

@@ -24,15 +24,15 @@ namespace FssElnV2
 			{
 				byte[] bytes = null;
 
-				if (certificateFss.PublicKey.Key is Gost3410)
+				if (X509CertificateHelper.GetPublicKeyAlgorithm(certificateFss) is Gost3410)
 				{
-					bytes = CPEncryptedXml.EncryptKey(sessionKey, (Gost3410)certificateFss.PublicKey.Key);
+					bytes = CPEncryptedXml.EncryptKey(sessionKey, (Gost3410)X509CertificateHelper.GetPublicKeyAlgorithm(certificateFss));
 
 				}
-				else if (certificateFss.PublicKey.Key is Gost3410_2012_256)
+				else if (X509CertificateHelper.GetPublicKeyAlgorithm(certificateFss) is Gost3410_2012_256)
 				{
 					sessionKey.CipherOid = "1.2.643.7.1.2.5.1.1";
-					bytes = CPEncryptedXml.EncryptKey(sessionKey, (Gost3410_2012_256)certificateFss.PublicKey.Key, GostKeyWrapMethod.CryptoProKeyWrap);
+					bytes = CPEncryptedXml.EncryptKey(sessionKey, (Gost3410_2012_256)X509CertificateHelper.GetPublicKeyAlgorithm(certificateFss), GostKeyWrapMethod.CryptoProKeyWrap);
 				}
 
 				if (bytes == null)
@@ -90,7 +90,7 @@ namespace FssElnV2
 
 			var xmlNodeList = xmlDocument.SelectNodes("//enc:EncryptedData", nsmgr);
 
-			var encryptedXml = new EncryptedXml(xmlDocument);
+			var encryptedXml = new CPEncryptedXml(xmlDocument);
 
 			if (xmlNodeList != null)
 			{
@@ -125,7 +125,7 @@ namespace FssElnV2
 		{
 			SymmetricAlgorithm key = null;
 
-			var asymmetricAlgorithm = certificateMy.PrivateKey;
+			var asymmetricAlgorithm = X509CertificateHelper.GetPrivateKeyAlgorithm(certificateMy);
 
 			foreach (var keyInfoClause in encryptedData.KeyInfo)
 			{

@@ -107,7 +107,7 @@ namespace FssElnV2
 					{
 						var client = obj as ClientEx;
 						res = client.Error.Length;
-						if (buffer.ToInt32() != 0 && bufferSize > 0) 
+						if (buffer != IntPtr.Zero && bufferSize > 0) 
 							System.Runtime.InteropServices.Marshal.Copy(client.Error.ToCharArray(), 0, buffer, Math.Min(bufferSize, client.Error.Length));
 					}
 				}

@@ -11,7 +11,6 @@ using CryptoPro.Sharpei.Xml;
 using System.Net.Http;
 using System.Net.Http.Headers;
 
-using GostCryptography.Gost_28147_89;
 using GostCryptography.Gost_R3410;
 
 

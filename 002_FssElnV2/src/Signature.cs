@@ -97,8 +97,7 @@ namespace FssElnV2
             if (soapEnvelopeBody == null)
                 throw new Exception("Отсутствует элемент 'Body'.");
 
-            X509Certificate2 cert = new X509Certificate2();
-            cert.Import(Convert.FromBase64String(binarySecurityToken.InnerText));
+            X509Certificate2 cert = new X509Certificate2(Convert.FromBase64String(binarySecurityToken.InnerText));
 
             GostSignedXml signedXml = new GostSignedXml(soapEnvelopeBody) { GetIdElementHandler = GetIdElement };
             signedXml.LoadXml(signature);
