@@ -1,6 +1,6 @@
-// Заглушки внешних серверов (TSA по RFC 3161) и команда создания ключевого контейнера.
+// Заглушки внешних серверов (TSA по RFC 3161; веб-сервис ФСС ЭЛН — в Fss.cs) и команда создания ключевого контейнера.
 //   create ИМЯ ПАРОЛЬ СУБЪЕКТ             — контейнер в GOST_CONTAINERS и ИМЯ.cer рядом с ним
-//   serve TSA_ПРЕФИКС                      — сервер на префиксе loopback, до остановки
+//   serve TSA_ПРЕФИКС [ФСС_ПРЕФИКС КОНТЕЙНЕР_ФСС] — серверы на префиксах loopback, до остановки
 using System;
 using System.IO;
 using System.Net;
@@ -27,10 +27,12 @@ namespace Hosts
 			if (args.Length >= 2 && args[0] == "serve")
 			{
 				Tsa.Start(args[1]);
+				if (args.Length >= 4)
+					Fss.Start(args[2], args[3]);
 				Console.WriteLine("Заглушки запущены, Ctrl+C — остановить");
 				Thread.Sleep(Timeout.Infinite);
 			}
-			Console.Error.WriteLine("create ИМЯ ПАРОЛЬ СУБЪЕКТ | serve TSA_ПРЕФИКС");
+			Console.Error.WriteLine("create ИМЯ ПАРОЛЬ СУБЪЕКТ | serve TSA_ПРЕФИКС [ФСС_ПРЕФИКС КОНТЕЙНЕР_ФСС]");
 			return 1;
 		}
 

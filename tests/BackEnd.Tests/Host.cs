@@ -17,7 +17,7 @@ namespace BackEnd.Tests
 	static unsafe class Host
 	{
 		public static readonly X509Certificate2 Insurer, Chief, Accountant, Fss, Signer;
-		public static readonly string TsaUrl = FreePrefix();
+		public static readonly string TsaUrl = FreePrefix(), FssUrl = FreePrefix();
 
 		static Host()
 		{
@@ -29,6 +29,7 @@ namespace BackEnd.Tests
 			Fss = Create("fss", "", "CN=ФСС");
 			Signer = Create("signer", "1234", "CN=Подписант");
 			Hosts.Tsa.Start(TsaUrl);
+			Hosts.Fss.Start(FssUrl, "fss");
 		}
 
 		static X509Certificate2 Create(string name, string password, string subject)
