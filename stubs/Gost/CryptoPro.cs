@@ -65,7 +65,6 @@ namespace CryptoPro.Sharpei
 		public Gost28147CryptoServiceProvider()
 		{
 			BlockSizeValue = 64;
-			FeedbackSizeValue = 64;
 			KeySizeValue = 256;
 			LegalBlockSizesValue = new[] { new KeySizes(64, 64, 0) };
 			LegalKeySizesValue = new[] { new KeySizes(256, 256, 0) };

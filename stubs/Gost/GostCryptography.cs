@@ -210,8 +210,6 @@ namespace GostCryptography.Base
 		internal ECPublicKeyParameters PublicKey;
 		internal byte[] Certificate;
 
-		public override string SignatureAlgorithm => GostCryptoConfig.SignatureUri;
-
 		public GostHashAlgorithm CreateHashAlgorithm() => new GostHashAlgorithm();
 
 		/// <summary>

@@ -23,6 +23,7 @@ namespace BackEnd.Tests
 		{
 			var folder = Path.Combine(Path.GetTempPath(), "gost-" + Guid.NewGuid().ToString("N"));
 			Environment.SetEnvironmentVariable("GOST_CONTAINERS", folder);
+			AppDomain.CurrentDomain.ProcessExit += (sender, e) => Directory.Delete(folder, true);
 			Insurer = Create("insurer", "", "CN=Страхователь");
 			Chief = Create("chief", "", "CN=Руководитель");
 			Accountant = Create("accountant", "", "CN=Бухгалтер");
