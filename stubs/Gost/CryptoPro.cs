@@ -141,13 +141,12 @@ namespace CryptoPro.Sharpei.Xml
 			generator.Init(new ECKeyGenerationParameters(publicKey.PublicKey.Parameters, KeyContainer.Random));
 			var ephemeral = generator.GenerateKeyPair();
 			var ukm = RandomNumberGenerator.GetBytes(8);
-			var kek = Agree((ECPrivateKeyParameters)ephemeral.Private, publicKey.PublicKey, ukm);
-			var encrypted = Ecb(true, gost.Parameters(kek), gost.Key);
+			var kek = gost.Parameters(Agree((ECPrivateKeyParameters)ephemeral.Private, publicKey.PublicKey, ukm));
 			return new DerSequence(
 				new DerOctetString(((ECPublicKeyParameters)ephemeral.Public).Q.GetEncoded(false)),
 				new DerOctetString(ukm),
-				new DerOctetString(encrypted),
-				new DerOctetString(Mac(gost.Parameters(kek), ukm, gost.Key)),
+				new DerOctetString(Ecb(true, kek, gost.Key)),
+				new DerOctetString(Mac(kek, ukm, gost.Key)),
 				new DerObjectIdentifier(gost.CipherOid)).GetEncoded();
 		}
 
@@ -160,9 +159,9 @@ namespace CryptoPro.Sharpei.Xml
 			var domain = privateKey.PrivateKey.Parameters;
 			var ephemeral = new ECPublicKeyParameters(domain.Curve.DecodePoint(Octets(0)), domain);
 			var gost = new Gost28147CryptoServiceProvider { CipherOid = DerObjectIdentifier.GetInstance(sequence[4]).Id };
-			var kek = Agree(privateKey.PrivateKey, ephemeral, Octets(1));
-			var key = Ecb(false, gost.Parameters(kek), Octets(2));
-			if (!Mac(gost.Parameters(kek), Octets(1), key).SequenceEqual(Octets(3)))
+			var kek = gost.Parameters(Agree(privateKey.PrivateKey, ephemeral, Octets(1)));
+			var key = Ecb(false, kek, Octets(2));
+			if (!Mac(kek, Octets(1), key).SequenceEqual(Octets(3)))
 				throw new CryptographicException("Неверная имитовставка ключа: ключ зашифрован не для этого сертификата");
 			gost.Key = key;
 			return gost;

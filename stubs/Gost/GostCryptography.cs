@@ -83,7 +83,7 @@ namespace GostCryptography
 		/// <summary>
 		/// Открыть контейнер по имени и паролю
 		/// </summary>
-		internal static Gost_R3410_2012_256_AsymmetricAlgorithm Open(string name, string password)
+		internal static (ECPrivateKeyParameters PrivateKey, ECPublicKeyParameters PublicKey, byte[] Certificate) Open(string name, string password)
 		{
 			var path = Path.Combine(Folder, name + ".key");
 			if (string.IsNullOrEmpty(name) || !File.Exists(path))
@@ -99,7 +99,7 @@ namespace GostCryptography
 				throw new CryptographicException($"Неверный пароль контейнера '{name}'");
 			}
 			var certificate = Convert.FromBase64String(lines[0]);
-			return new Gost_R3410_2012_256_AsymmetricAlgorithm(key, PublicKeyOf(certificate), certificate);
+			return (key, PublicKeyOf(certificate), certificate);
 		}
 
 		/// <summary>
@@ -111,7 +111,8 @@ namespace GostCryptography
 			var path = Directory.Exists(Folder) ? Directory.GetFiles(Folder, "*.key").FirstOrDefault(f => File.ReadLines(f).First() == text) : null;
 			if (path == null)
 				throw new CryptographicException("Закрытый ключ сертификата не найден ни в одном контейнере");
-			return Open(Path.GetFileNameWithoutExtension(path), "");
+			var (privateKey, publicKey, certificateData) = Open(Path.GetFileNameWithoutExtension(path), "");
+			return new Gost_R3410_2012_256_AsymmetricAlgorithm(privateKey, publicKey, certificateData);
 		}
 
 		internal static ECPublicKeyParameters PublicKeyOf(byte[] certificate)
@@ -257,8 +258,7 @@ namespace GostCryptography.Gost_R3410
 				password = Marshal.PtrToStringUni(pointer);
 				Marshal.ZeroFreeGlobalAllocUnicode(pointer);
 			}
-			var opened = KeyContainer.Open(parameters.KeyContainerName, password);
-			(PrivateKey, PublicKey, Certificate) = (opened.PrivateKey, opened.PublicKey, opened.Certificate);
+			(PrivateKey, PublicKey, Certificate) = KeyContainer.Open(parameters.KeyContainerName, password);
 		}
 
 		internal Gost_R3410_2012_256_AsymmetricAlgorithm(ECPrivateKeyParameters privateKey, ECPublicKeyParameters publicKey, byte[] certificate)
