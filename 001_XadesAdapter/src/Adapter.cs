@@ -49,7 +49,7 @@ namespace Xades.Adapter
 					ClientEx client = new ClientEx();
 					if (client != null)
 					{
-						clients.Add(client);
+						lock (clients) clients.Add(client);
 						resHandle = client.GetHashCode();
 					}
 				}
@@ -67,7 +67,7 @@ namespace Xades.Adapter
 				{
 					if (obj.GetType() == typeof(ClientEx))
 					{
-						clients.Remove((ClientEx)obj);
+						lock (clients) clients.Remove((ClientEx)obj);
 						GC.Collect();
 					}
 				}
@@ -88,7 +88,7 @@ namespace Xades.Adapter
 						ClientEx client = (ClientEx)obj;
 						error = client.Error.Length;
 						if ((buffer != IntPtr.Zero) && (bufferSize > 0))
-							Marshal.Copy(client.Error.ToCharArray(), 0, buffer, bufferSize);
+							Marshal.Copy(client.Error.ToCharArray(), 0, buffer, Math.Min(bufferSize, client.Error.Length));
 					}
 				}
 				catch (Exception e) {}
@@ -147,9 +147,10 @@ namespace Xades.Adapter
 			{
 				if (bufferSize == null) throw new Exception("Неверный указатель 'bufferSize'");
 				
+				int capacity = *bufferSize;
 				*bufferSize = client.ResultXml.Length;
 				if ((buffer.ToPointer() != null) && (*bufferSize > 0))
-					Marshal.Copy(client.ResultXml.ToCharArray(), 0, buffer, *bufferSize);
+					Marshal.Copy(client.ResultXml.ToCharArray(), 0, buffer, Math.Min(capacity, *bufferSize));
 			}
 			catch (Exception e)
 			{

@@ -51,7 +51,7 @@ namespace FssElnV2
 
 				// Сохраняем данные сессионного ключа
 				encryptedKey.CipherData = new CipherData(bytes);
-				encryptedKey.EncryptionMethod = new EncryptionMethod("urn:ietf:params:xml:ns:cpxmlsec:algorithms:transport-gost2001");
+				encryptedKey.EncryptionMethod = new EncryptionMethod(X509CertificateHelper.GetPublicKeyAlgorithm(certificateFss) is Gost3410_2012_256 ? "urn:ietf:params:xml:ns:cpxmlsec:algorithms:transport-gost2012-256" : "urn:ietf:params:xml:ns:cpxmlsec:algorithms:transport-gost2001");
 
 
 

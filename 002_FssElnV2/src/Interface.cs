@@ -58,7 +58,7 @@ namespace FssElnV2
 				{
 					var client = new ClientEx();
 					if (client != null) {
-						clients.Add(client);
+						lock (clients) clients.Add(client);
 						handle = client.GetHashCode();
 					}
 				}
@@ -80,7 +80,7 @@ namespace FssElnV2
 				{
 					if (obj.GetType() == typeof(ClientEx))
 					{
-						clients.Remove(obj as ClientEx);
+						lock (clients) clients.Remove(obj as ClientEx);
 						GC.Collect();
 					}
 				}
@@ -172,13 +172,15 @@ namespace FssElnV2
 				if (status == (int*)0)
 					throw new System.Exception("Неверный указатель 'status'");
 
+				var capacity = *bufferSize;
 				*bufferSize = client.ResponseXml.Length;
 				if (buffer.ToPointer() != (int*)0 && *bufferSize > 0) 
-					System.Runtime.InteropServices.Marshal.Copy(client.ResponseXml.ToCharArray(), 0, buffer, *bufferSize);
+					System.Runtime.InteropServices.Marshal.Copy(client.ResponseXml.ToCharArray(), 0, buffer, Math.Min(capacity, *bufferSize));
 
+				var capacityReqId = *bufferReqIdSize;
 				*bufferReqIdSize = client.ResponseReqId.Length;
 				if (bufferReqId.ToPointer() != (int*)0 && *bufferReqIdSize > 0)
-					System.Runtime.InteropServices.Marshal.Copy(client.ResponseReqId.ToCharArray(), 0, bufferReqId, *bufferReqIdSize);
+					System.Runtime.InteropServices.Marshal.Copy(client.ResponseReqId.ToCharArray(), 0, bufferReqId, Math.Min(capacityReqId, *bufferReqIdSize));
 
 				*status = client.ResponseStatus;
 			}
@@ -549,9 +551,10 @@ namespace FssElnV2
 				if (bufferSize == (int*)0) 
 					throw new System.Exception("Неверный указатель 'bufferSize'");
 
+				var capacity = *bufferSize;
 				*bufferSize = client.ResultXml.Length;
 				if (buffer.ToPointer() != (int*)0 && *bufferSize > 0) 
-					System.Runtime.InteropServices.Marshal.Copy(client.ResultXml.ToCharArray(), 0, buffer, *bufferSize);
+					System.Runtime.InteropServices.Marshal.Copy(client.ResultXml.ToCharArray(), 0, buffer, Math.Min(capacity, *bufferSize));
 			}
 			catch (System.Exception e)
 			{

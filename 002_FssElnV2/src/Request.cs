@@ -130,8 +130,8 @@ namespace FssElnV2
             }
             else
             {
-                envelopeHeader = xmlDocument.CreateElement("soapenv", "Header", Namespaces.NsEnvelope);
-                envelope.AppendChild(envelopeHeader);
+                envelopeHeader = envelope.SelectSingleNode("soapenv:Header", nsmgr) as XmlElement ?? xmlDocument.CreateElement("soapenv", "Header", Namespaces.NsEnvelope);
+                envelope.PrependChild(envelopeHeader);
 
                 envelopeBody = envelope.SelectSingleNode("soapenv:Body", nsmgr) as XmlElement;
                 if (envelopeBody == null)

@@ -7,8 +7,10 @@ using FssElnV2;
 
 unsafe
 {
-	var insurer = X509CertificateLoader.LoadCertificateFromFile(args[2]).Handle;
-	var fss = X509CertificateLoader.LoadCertificateFromFile(args[3]).Handle;
+	using var insurerCertificate = X509CertificateLoader.LoadCertificateFromFile(args[2]);
+	using var fssCertificate = X509CertificateLoader.LoadCertificateFromFile(args[3]);
+	var insurer = insurerCertificate.Handle;
+	var fss = fssCertificate.Handle;
 	int handle;
 	fixed (char* type = "Client")
 		handle = Interface.CreateObject(type);

@@ -98,7 +98,7 @@ namespace Hosts
 				var encryptedKey = new EncryptedKey
 				{
 					CipherData = new CipherData(CPEncryptedXml.EncryptKey(sessionKey, publicKey, GostKeyWrapMethod.CryptoProKeyWrap)),
-					EncryptionMethod = new EncryptionMethod("urn:ietf:params:xml:ns:cpxmlsec:algorithms:transport-gost2001")
+					EncryptionMethod = new EncryptionMethod("urn:ietf:params:xml:ns:cpxmlsec:algorithms:transport-gost2012-256")
 				};
 				encryptedKey.KeyInfo.AddClause(new KeyInfoX509Data(recipient));
 				var encryptedData = new EncryptedData

@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
+using System.Threading.Tasks;
 using System.Xml;
 using GostCryptography;
 
@@ -67,13 +68,46 @@ namespace BackEnd.Tests
 			}
 		}
 
+		/// <summary>
+		/// Буфер на один символ: копируется один символ, а размер сообщает всю длину
+		/// </summary>
+		public static bool Fits(ResultCall getResult, int handle)
+		{
+			int size = 0, capacity = 1;
+			getResult(handle, IntPtr.Zero, &size);
+			var buffer = Marshal.AllocHGlobal(size * 2);
+			try
+			{
+				new Span<byte>((void*)buffer, size * 2).Fill(0xFF);
+				return getResult(handle, buffer, &capacity) && capacity == size && new Span<byte>((void*)buffer, size * 2).Slice(2).IndexOfAnyExcept((byte)0xFF) < 0;
+			}
+			finally
+			{
+				Marshal.FreeHGlobal(buffer);
+			}
+		}
+
+		/// <summary>
+		/// Другой поток создаёт и удаляет клиентов, пока этот ищет свой
+		/// </summary>
+		public static bool FoundWhileOthersChange(Func<int> create, Action<int> delete, Func<int, object> find)
+		{
+			var handle = create();
+			var others = Task.Run(() => { for (var i = 0; i < 200; i++) delete(create()); });
+			var found = true;
+			while (!others.IsCompleted)
+				found &= find(handle) != null;
+			delete(handle);
+			return found;
+		}
+
 		public static string Error(Func<int, IntPtr, int, int> getError, int handle)
 		{
 			var length = getError(handle, IntPtr.Zero, 0);
 			var buffer = Marshal.AllocHGlobal(length * 2 + 2);
 			try
 			{
-				getError(handle, buffer, length);
+				getError(handle, buffer, length + 1);
 				return Marshal.PtrToStringUni(buffer, length);
 			}
 			finally

@@ -65,6 +65,8 @@ namespace BackEnd.Tests
 			Assert.NotEmpty(answer.RequestId);
 			Assert.Contains("getPrivateLNDataResponse", answer.Xml);
 			Assert.DoesNotContain("EncryptedData", answer.Xml);
+			Assert.True(Host.Fits((client, buffer, size) => { int status, other = 0; return Interface.GetResponse(client, &status, buffer, size, IntPtr.Zero, &other); }, handle));
+			Assert.True(Host.Fits((client, buffer, size) => { int status, other = 0; return Interface.GetResponse(client, &status, IntPtr.Zero, &other, buffer, size); }, handle));
 		}
 
 		[Fact]

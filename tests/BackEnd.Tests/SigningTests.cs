@@ -30,9 +30,9 @@ namespace BackEnd.Tests
 			return document;
 		}
 
-		internal static XmlDocument SignReestr(int handle)
+		internal static XmlDocument SignReestr(int handle, string reestr = Rowset)
 		{
-			fixed (char* xml = Rowset)
+			fixed (char* xml = reestr)
 			fixed (char* regNum = "7700000001")
 			fixed (char* mchd = "")
 				Assert.True(Interface.SignReestr(handle, xml, regNum, Host.Insurer.Handle, Host.Chief.Handle, Host.Accountant.Handle, Host.Insurer.Handle, mchd), Host.Error(Interface.GetError, handle));
@@ -56,7 +56,9 @@ namespace BackEnd.Tests
 		[Fact]
 		public void SignLNSignsBodyForInsurerWithPowerOfAttorney()
 		{
-			var document = SignLN(Client(), "7d1e6f0a-0000-4000-8000-000000000001");
+			var handle = Client();
+			var document = SignLN(handle, "7d1e6f0a-0000-4000-8000-000000000001");
+			Assert.True(Host.Fits(Interface.GetResult, handle));
 			var nsmgr = Host.Namespaces(document);
 
 			var header = document.SelectSingleNode("/soapenv:Envelope/soapenv:Header", nsmgr);
@@ -109,6 +111,10 @@ namespace BackEnd.Tests
 				Assert.Equal(Convert.ToBase64String(expected[i % 3].RawData), Token(securities[i], nsmgr));
 				Assert.Equal($"#ELN_91000000000{i / 3 + 1}", securities[i].SelectSingleNode("ds:Signature/ds:SignedInfo/ds:Reference/@URI", nsmgr).Value);
 			}
+
+			var enveloped = SignReestr(Client(), $"<soapenv:Envelope xmlns:soapenv=\"http://schemas.xmlsoap.org/soap/envelope/\"><soapenv:Header/><soapenv:Body>{Rowset}</soapenv:Body></soapenv:Envelope>");
+			Assert.Equal(new[] { "Header", "Body" }, enveloped.DocumentElement.ChildNodes.Cast<XmlNode>().Select(node => node.LocalName));
+			Assert.Equal(6, enveloped.SelectNodes("/soapenv:Envelope/soapenv:Header/wsse:Security", nsmgr).Count);
 		}
 
 		[Fact]
@@ -141,6 +147,7 @@ namespace BackEnd.Tests
 			Assert.Single(body.ChildNodes);
 			Assert.Equal("EncryptedData", body.FirstChild.LocalName);
 			Assert.DoesNotContain("7700000001", encrypted.OuterXml);
+			Assert.Equal("urn:ietf:params:xml:ns:cpxmlsec:algorithms:transport-gost2012-256", encrypted.SelectSingleNode("//xenc:EncryptedKey/xenc:EncryptionMethod/@Algorithm", nsmgr).Value);
 
 			Encryption.Decrypt(encrypted, Host.Fss);
 			Assert.True(Signature.VerifySign(encrypted, false));
@@ -174,6 +181,7 @@ namespace BackEnd.Tests
 			Assert.False(Interface.GetResult(handle, IntPtr.Zero, &size));
 			fixed (char* uri = "http://127.0.0.1/")
 				Assert.False(Interface.InitClient(handle, uri));
+			Assert.True(Host.FoundWhileOthersChange(Client, Interface.DeleteObject, Interface.HandleToObject));
 		}
 	}
 }

@@ -41,6 +41,7 @@ namespace BackEnd.Tests
 			Assert.True(Sign(handle, Host.TsaUrl), Host.Error(Adapter.GetError, handle));
 			var document = new XmlDocument { PreserveWhitespace = true };
 			document.LoadXml(Host.Result(Adapter.GetResult, handle));
+			Assert.True(Host.Fits(Adapter.GetResult, handle));
 			var nsmgr = Host.Namespaces(document);
 
 			var signature = (XmlElement)document.SelectSingleNode("/*/ds:Signature", nsmgr);
@@ -82,6 +83,7 @@ namespace BackEnd.Tests
 			Adapter.DeleteObject(handle);
 			Assert.False(Adapter.InitClient(handle));
 			Assert.False(Sign(handle, Host.TsaUrl));
+			Assert.True(Host.FoundWhileOthersChange(Client, Adapter.DeleteObject, Adapter.HandleToObject));
 		}
 	}
 }
