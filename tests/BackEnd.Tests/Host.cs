@@ -18,7 +18,7 @@ namespace BackEnd.Tests
 	static unsafe class Host
 	{
 		public static readonly X509Certificate2 Insurer, Chief, Accountant, Fss, Signer;
-		public static readonly string TsaUrl = FreePrefix(), FssUrl = FreePrefix();
+		public static readonly string TsaUrl, FssUrl;
 
 		static Host()
 		{
@@ -30,8 +30,8 @@ namespace BackEnd.Tests
 			Accountant = Create("accountant", "", "CN=Бухгалтер");
 			Fss = Create("fss", "", "CN=ФСС");
 			Signer = Create("signer", "1234", "CN=Подписант");
-			Hosts.Tsa.Start(TsaUrl);
-			Hosts.Fss.Start(FssUrl, "fss");
+			TsaUrl = Started(Hosts.Tsa.Start);
+			FssUrl = Started(prefix => Hosts.Fss.Start(prefix, "fss"));
 		}
 
 		static X509Certificate2 Create(string name, string password, string subject)
@@ -49,6 +49,25 @@ namespace BackEnd.Tests
 			var port = ((IPEndPoint)listener.LocalEndpoint).Port;
 			listener.Stop();
 			return $"http://127.0.0.1:{port}/";
+		}
+
+		/// <summary>
+		/// Запустить заглушку на свободном порту; если порт успел занять другой процесс — на другом
+		/// </summary>
+		static string Started(Func<string, HttpListener> start)
+		{
+			for (var attempt = 1; ; attempt++)
+			{
+				var prefix = FreePrefix();
+				try
+				{
+					start(prefix);
+					return prefix;
+				}
+				catch (HttpListenerException) when (attempt < 5)
+				{
+				}
+			}
 		}
 
 		public static string Result(ResultCall getResult, int handle)
