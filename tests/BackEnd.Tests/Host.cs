@@ -97,8 +97,9 @@ namespace BackEnd.Tests
 			var buffer = Marshal.AllocHGlobal(size * 2);
 			try
 			{
-				new Span<byte>((void*)buffer, size * 2).Fill(0xFF);
-				return getResult(handle, buffer, &capacity) && capacity == size && new Span<byte>((void*)buffer, size * 2).Slice(2).IndexOfAnyExcept((byte)0xFF) < 0;
+				var bytes = new Span<byte>((void*)buffer, size * 2);
+				bytes.Fill(0xFF);
+				return getResult(handle, buffer, &capacity) && capacity == size && bytes.Slice(2).IndexOfAnyExcept((byte)0xFF) < 0;
 			}
 			finally
 			{
