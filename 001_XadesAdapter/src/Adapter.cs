@@ -108,8 +108,8 @@ namespace Xades.Adapter
 		
 		public static unsafe bool Sign(
 			int handle, 
-			char * pсhXmlFile, 
-			char * pсhTsaUrl, 
+			char * pchXmlFile, 
+			char * pchTsaUrl, 
 			char* pchContainerName, 
 			char* pchPassword)
 		{
@@ -120,9 +120,9 @@ namespace Xades.Adapter
 			try
 			{
 				//Data
-				string xmlFile = new string(pсhXmlFile);
+				string xmlFile = new string(pchXmlFile);
 				if (!xmlFile.Any()) throw new Exception("Неверный параметр. Пустая строка xml документа");
-				string tsaUrl = new string(pсhTsaUrl);
+				string tsaUrl = new string(pchTsaUrl);
 				if (!tsaUrl.Any()) throw new Exception("Неверный параметр. Пустой адрес TSA");
 				string containerName = new string(pchContainerName);
 				if (!containerName.Any()) throw new Exception("Неверный параметр. Пустая строка имени котейнера");
