@@ -269,17 +269,17 @@ namespace FssElnV2
 
 				xmlDocument.LoadXml(xmlElementRequest.OuterXml);
 				
-				var certificateFss = new X509Certificate2(certInsurerContext);
-				if (certificateFss == null)
+				var certificateInsurer = new X509Certificate2(certInsurerContext);
+				if (certificateInsurer == null)
 					new System.Exception("Неверный указатель на объект сертификата");
 
-				var certificateFssEncrypt = new X509Certificate2(certEncryptResponseContext);
-				if (certificateFssEncrypt == null)
+				var certificateEncryptResponse = new X509Certificate2(certEncryptResponseContext);
+				if (certificateEncryptResponse == null)
 					new System.Exception("Неверный указатель на объект сертификата");
 
 
 				var request = new Request();
-				request.SignLN(xmlDocument, certificateFss, certificateFssEncrypt, new string(pchMchdId));
+				request.SignLN(xmlDocument, certificateInsurer, certificateEncryptResponse, new string(pchMchdId));
 
 				client.ResultXml = xmlDocument.OuterXml;
 			}
@@ -335,8 +335,8 @@ namespace FssElnV2
 				var password = new string(pchInsurerPassword);
 
 
-				var certificateFssEncrypt = new X509Certificate2(certEncryptResponseContext);
-				if (certificateFssEncrypt == null)
+				var certificateEncryptResponse = new X509Certificate2(certEncryptResponseContext);
+				if (certificateEncryptResponse == null)
 					new System.Exception("Неверный указатель на объект сертификата");
 
 
@@ -355,11 +355,11 @@ namespace FssElnV2
 
 					using (var asymmetricAlgorithm = new Gost_R3410_2012_256_AsymmetricAlgorithm(param))
 					{
-						var certificateFss = X509CertificateHelper.GetCertificate(asymmetricAlgorithm, true);
-						if (certificateFss == null)
+						var certificateInsurer = X509CertificateHelper.GetCertificate(asymmetricAlgorithm, true);
+						if (certificateInsurer == null)
 							new System.Exception("Неверный указатель на объект сертификата");
 
-						request.SignLN(xmlDocument, certificateFss, certificateFssEncrypt, new string(pchMchdId));
+						request.SignLN(xmlDocument, certificateInsurer, certificateEncryptResponse, new string(pchMchdId));
 					}
 				}
 
@@ -403,8 +403,8 @@ namespace FssElnV2
 			{
 				client.Clear();
 
-				var certificateFss = new X509Certificate2(certInsurerContext);
-				if (certificateFss == null)
+				var certificateInsurer = new X509Certificate2(certInsurerContext);
+				if (certificateInsurer == null)
 					new System.Exception("Неверный указатель на объект сертификата 'Insurer'");
 				
 				var certificateChief = new X509Certificate2(certChiefContext);
@@ -415,8 +415,8 @@ namespace FssElnV2
 				if (certificateAccountant == null)
 					new System.Exception("Неверный указатель на объект сертификата 'Accountant'");
 
-				var certificateFssEncrypt = new X509Certificate2(certEncryptResponseContext);
-				if (certificateFssEncrypt == null)
+				var certificateEncryptResponse = new X509Certificate2(certEncryptResponseContext);
+				if (certificateEncryptResponse == null)
 					new System.Exception("Неверный указатель на объект сертификата");
 
 
@@ -436,10 +436,10 @@ namespace FssElnV2
 
 				var request = new Request();
 				request.SignReestr(xmlDocument, registrationNumber, 
-								   certificateFss,
+								   certificateInsurer,
 								   certificateChief,
 								   certificateAccountant,
-								   certificateFssEncrypt,
+								   certificateEncryptResponse,
 								   new string(pchMchdId));
 
 				client.ResultXml = xmlDocument.OuterXml;
@@ -487,8 +487,8 @@ namespace FssElnV2
 				var password = new string(pchInsurerPassword);
 
 
-				var certificateFssEncrypt = new X509Certificate2(certEncryptResponseContext);
-				if (certificateFssEncrypt == null)
+				var certificateEncryptResponse = new X509Certificate2(certEncryptResponseContext);
+				if (certificateEncryptResponse == null)
 					new System.Exception("Неверный указатель на объект сертификата");
 
 
@@ -508,15 +508,15 @@ namespace FssElnV2
 
 					using (var asymmetricAlgorithm = new Gost_R3410_2012_256_AsymmetricAlgorithm(param))
 					{
-						var certificateFss = X509CertificateHelper.GetCertificate(asymmetricAlgorithm, true);
-						if (certificateFss == null)
+						var certificateInsurer = X509CertificateHelper.GetCertificate(asymmetricAlgorithm, true);
+						if (certificateInsurer == null)
 							new System.Exception("Неверный указатель на объект сертификата");
 
 						request.SignReestr(xmlDocument, registrationNumber, 
-										   certificateFss,
-										   certificateFss,
-										   certificateFss,
-										   certificateFssEncrypt,
+										   certificateInsurer,
+										   certificateInsurer,
+										   certificateInsurer,
+										   certificateEncryptResponse,
 										   new string(pchMchdId));
 					}
 				}
@@ -650,8 +650,8 @@ namespace FssElnV2
 			{
 				client.Clear();
 
-				var certificateFss = new X509Certificate2(certInsurerContext);
-				if (certificateFss == null)
+				var certificateInsurer = new X509Certificate2(certInsurerContext);
+				if (certificateInsurer == null)
 					new System.Exception("Неверный указатель на объект сертификата 'Insurer'");
 
 
@@ -660,7 +660,7 @@ namespace FssElnV2
 				xmlDocument.LoadXml(new string(xmlFile));
 
 				var response = new Response(xmlDocument);
-				response.Parse(certificateFss);
+				response.Parse(certificateInsurer);
 
 				client.ResponseXml = response.XmlDocument.OuterXml;
 				client.ResponseReqId = response.RequestID;
