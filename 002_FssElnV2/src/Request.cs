@@ -20,8 +20,8 @@ namespace FssElnV2
             XmlNamespaceManager nsmgr = new XmlNamespaceManager(xmlDocument.NameTable);
             nsmgr.AddNamespace("ins", Namespaces.ins);
 
-            XmlElement xmlTemp = xmlDocument.SelectSingleNode("//ins:getPrivateLNDataRequest", nsmgr) as XmlElement;
-            if (xmlTemp == null)
+            XmlElement xmlElementRequest = xmlDocument.SelectSingleNode("//ins:getPrivateLNDataRequest", nsmgr) as XmlElement;
+            if (xmlElementRequest == null)
                 throw new Exception("Отсутствует элемент 'getPrivateLNDataRequest'");
 
             XmlElement fssRegNum = xmlDocument.SelectSingleNode("//ins:regNum", nsmgr) as XmlElement;
@@ -34,7 +34,7 @@ namespace FssElnV2
             string referenceIdOut = $"REGNO_{regNumValue}";
             envelopeBody.SetAttribute("xmlns:wsu", Namespaces.NsWsu);
             envelopeBody.SetAttribute("Id", Namespaces.NsWsu, referenceIdOut);
-            envelopeBody.AppendChild(xmlTemp);
+            envelopeBody.AppendChild(xmlElementRequest);
 
             XmlElement soapEnvelope = xmlDocument.CreateElement("soapenv", "Envelope", Namespaces.NsEnvelope);
             soapEnvelope.SetAttribute("xmlns:ds", Namespaces.NsdDs);

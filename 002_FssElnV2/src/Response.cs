@@ -115,13 +115,13 @@ namespace FssElnV2
 
 			if (Status == 0)
 			{
-				var xmlElementVesion = xmlElementRs.SelectSingleNode("//elnV01:mess", nsmgr) as XmlElement;
-				if (xmlElementVesion == null)
+				var xmlElementMess = xmlElementRs.SelectSingleNode("//elnV01:mess", nsmgr) as XmlElement;
+				if (xmlElementMess == null)
 				{
 					throw new System.Exception("Отсутствует элемент 'mess'.");
 				}
 
-				Mess = xmlElementVesion.InnerText;
+				Mess = xmlElementMess.InnerText;
 			}
 		}
 	}

@@ -24,8 +24,8 @@ namespace FssElnV2
             Reference reference = new Reference();
             reference.Uri = $"#{uri}";
             reference.DigestMethod = GetDigestMethod(certificateMy);
-            XmlDsigExcC14NTransform xmlDsigC14NTransform = new XmlDsigExcC14NTransform();
-            reference.AddTransform(xmlDsigC14NTransform);
+            XmlDsigExcC14NTransform xmlDsigExcC14NTransform = new XmlDsigExcC14NTransform();
+            reference.AddTransform(xmlDsigExcC14NTransform);
 
             if (!string.IsNullOrEmpty(mchdId))
             {
@@ -56,7 +56,7 @@ namespace FssElnV2
 
             keyInfo.LoadXml(wsseSecurityTokenReference2);
             signedXml.KeyInfo = keyInfo;
-            signedXml.SignedInfo.CanonicalizationMethod = xmlDsigC14NTransform.Algorithm;
+            signedXml.SignedInfo.CanonicalizationMethod = xmlDsigExcC14NTransform.Algorithm;
             signedXml.ComputeSignature();
 
             return signedXml.GetXml();
