@@ -163,23 +163,23 @@ namespace FssElnV2
 
 			try
 			{
-				if (bufferSize == (int*)0) 
+				if (bufferSize == null) 
 					throw new System.Exception("Неверный указатель 'bufferSize'");
 
-				if (bufferReqIdSize == (int*)0)
+				if (bufferReqIdSize == null)
 					throw new System.Exception("Неверный указатель 'bufferReqIdSize'");
 
-				if (status == (int*)0)
+				if (status == null)
 					throw new System.Exception("Неверный указатель 'status'");
 
 				var capacity = *bufferSize;
 				*bufferSize = client.ResponseXml.Length;
-				if (buffer.ToPointer() != (int*)0 && *bufferSize > 0) 
+				if (buffer.ToPointer() != null && *bufferSize > 0) 
 					System.Runtime.InteropServices.Marshal.Copy(client.ResponseXml.ToCharArray(), 0, buffer, Math.Min(capacity, *bufferSize));
 
 				var capacityReqId = *bufferReqIdSize;
 				*bufferReqIdSize = client.ResponseReqId.Length;
-				if (bufferReqId.ToPointer() != (int*)0 && *bufferReqIdSize > 0)
+				if (bufferReqId.ToPointer() != null && *bufferReqIdSize > 0)
 					System.Runtime.InteropServices.Marshal.Copy(client.ResponseReqId.ToCharArray(), 0, bufferReqId, Math.Min(capacityReqId, *bufferReqIdSize));
 
 				*status = client.ResponseStatus;
@@ -548,12 +548,12 @@ namespace FssElnV2
 
 			try
 			{
-				if (bufferSize == (int*)0) 
+				if (bufferSize == null) 
 					throw new System.Exception("Неверный указатель 'bufferSize'");
 
 				var capacity = *bufferSize;
 				*bufferSize = client.ResultXml.Length;
-				if (buffer.ToPointer() != (int*)0 && *bufferSize > 0) 
+				if (buffer.ToPointer() != null && *bufferSize > 0) 
 					System.Runtime.InteropServices.Marshal.Copy(client.ResultXml.ToCharArray(), 0, buffer, Math.Min(capacity, *bufferSize));
 			}
 			catch (System.Exception e)
